@@ -1,0 +1,8 @@
+namespace Q.Subtitle.Common;
+
+/// <summary>
+/// Declares no members.
+/// </summary>
+public class GradioClient
+{
+}
