@@ -1,6 +1,3 @@
-using EventBusEx;
-using Furion.DependencyInjection;
-using Furion.EventBus;
 using Furion.FriendlyException;
 using Furion.UnifyResult;
 using Q.Subtitle.Common;

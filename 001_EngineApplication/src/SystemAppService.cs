@@ -1,8 +1,5 @@
-using EventBusEx;
 using Furion;
-using Furion.DependencyInjection;
 using Furion.DynamicApiController;
-using Furion.EventBus;
 using Furion.FriendlyException;
 using Furion.Localization;
 using Furion.Logging;
@@ -13,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Q.Subtitle.Common;
 using Q.Subtitle.Common.Model;
-using Q.Subtitle.Common.Service;
 using SubtitleConverter;
 using SubtitleConverter.Converter;
 using System;

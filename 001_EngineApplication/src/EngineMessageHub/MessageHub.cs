@@ -232,7 +232,7 @@ public static class MessageHubHelper
     /// <param name="hub"></param>
     /// <param name="task"></param>
     /// <param name="messageCode">可选，如果需要改info信息，则传入该配置语言码</param>
-    public static async Task SendTaskUpdateAsync(this IHubContext<MessageHub> hub, TaskModel task, string messageCode, params object[] objs)
+    public static async Task SendTaskUpdateAsync(this IHubContext<MessageHub> hub, TaskModel task, string messageCode = null, params object[] objs)
     {
         // With a null messageCode, Info is left as it is and the task is pushed unchanged.
         if (messageCode is not null)

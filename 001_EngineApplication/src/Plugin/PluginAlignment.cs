@@ -3,7 +3,6 @@ using Engine.Application.Model;
 using Engine.Application.Taskmgr;
 using Furion;
 using Furion.Logging;
-using Furion.SpecificationDocument;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Furion.Logging.Extensions;
 using Microsoft.AspNetCore.SignalR;
 using SubtitleConverter;
 using System;
@@ -10,7 +9,6 @@ using System.Threading.Tasks;
 using Whisper;
 using Whisper.net;
 using System.Runtime;
-using WhisperNet;
 using FFMpegCore;
 using Microsoft.AspNetCore.Http;
 

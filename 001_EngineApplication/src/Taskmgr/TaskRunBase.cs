@@ -121,9 +121,9 @@ namespace Engine.Application.Taskmgr
                 throw new TaskException(ErrorCodes.Network_RequestFail, true, ex);
             }
             #region 提取声音
-            // UVR takes plain FFmpeg extraction. Any other type goes through the voice separation
+            // 不使用 takes plain FFmpeg extraction. Any other type goes through the voice separation
             // plugin, and its failures are all reported as a merge error.
-            if (_task.VoiceExtractType == VoiceExtractType.UVR)
+            if (_task.VoiceExtractType == VoiceExtractType.不使用)
             {
                 await StartExtractVoice();
             }
@@ -356,7 +356,7 @@ namespace Engine.Application.Taskmgr
             }
             #endregion
             #region 提取声音转文件
-            // The small-model option chooses hdemucs_mmi; any other non-UVR type chooses htdemucs.
+            // The small-model option chooses hdemucs_mmi; any other type (大模型) chooses htdemucs.
             var oObj = new Plugin.PluginVoice(_task.VoiceExtractType == VoiceExtractType.小模型 ? "hdemucs_mmi" : "htdemucs",  async p =>
             {
 

@@ -24,7 +24,7 @@ namespace Engine.Application.Taskmgr
         {
             try
             {
-                using var whisperFactory = WhisperFactory.FromPath(ModelPath, true);
+                using var whisperFactory = WhisperFactory.FromPath(ModelPath, new WhisperFactoryOptions { DelayInitialization = true });
                 // Loops until CalcTimeInfo reports no time left or returns the zero stop tuple.
                 while (_extractUnfinishedTime.TotalNanoseconds > 1)
                 {

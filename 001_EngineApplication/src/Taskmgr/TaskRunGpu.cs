@@ -32,8 +32,8 @@ namespace Engine.Application.Taskmgr
                             return;
                         }
                         // Only text, times and language are carried; the remaining numeric fields
-                        // are passed as zero.
-                        var segment = new Whisper.net.SegmentData(text, data.time.begin, data.time.end,0,0,0,_task.SourceLanguage);
+                        // are passed as zero and the token list empty.
+                        var segment = new Whisper.net.SegmentData(text, data.time.begin, data.time.end,0,0,0,0,_task.SourceLanguage,[]);
                         await TaskCore.AddSubtitleAsync(_task, segment);
                         _task.Progress = (int)(segment.End.TotalSeconds / _task.Duration.TotalSeconds * 100);
                         _extractOffset = segment.End;

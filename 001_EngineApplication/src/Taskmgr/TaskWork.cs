@@ -46,8 +46,8 @@ namespace Engine.Application.Taskmgr
                     // Runs every iteration, before the delay.
                     TaskCore.SetLanguage();
                     await Task.Delay(1000);
-                    // An idle core (就绪) only keeps polling.
-                    if (TaskCore.GetState() == TaskCoreState.就绪)
+                    // An idle core (未运行) only keeps polling.
+                    if (TaskCore.GetState() == TaskCoreState.未运行)
                     {
                         continue;
                     }

@@ -113,7 +113,7 @@ namespace Engine.Application.Taskmgr
                     await Task.Delay(1000);
                     if (TaskCore.Config != null && (TaskCore.TranslationState != TaskCoreState.未运行))
                     {
-                        var waitList = TaskCore.GetTasks().Where(i => i.State == TaskState.未开始 || i.State == TaskState.等待翻译 || i.State == TaskState.运行中).ToList();
+                        var waitList = TaskCore.GetTasks().Where(i => i.State == TaskState.未运行 || i.State == TaskState.等待翻译 || i.State == TaskState.运行中).ToList();
                         // A stop request or an empty queue releases anyone awaiting
                         // TranslationCompletion and parks the worker until the state changes
                         // again.
@@ -344,7 +344,7 @@ namespace Engine.Application.Taskmgr
                     To = toLang,
                     TextList = list.Select(i=>i.OriginalText).ToList(),
                     FileMd5 = file.TaskGuid,
-                    IsGpt = file.TranslateType == TranslateType.ChatGPT.ToString(),
+                    IsGpt = file.TranslateType == TranslateType.ChatGPT,
                     ErrorCount = ErrorCount,
                     TranslateModel = file.TranslateModel,
                     TranslatePrompt = file.TranslatePrompt
