@@ -8,17 +8,36 @@ namespace Engine.Tests;
 [Collection("engine")]
 public class TaskRunTests(EngineFixture engine)
 {
+    /// <summary>
+    /// The tiny model and a link to stubs/plugin.
+    /// </summary>
     private static readonly Lazy<string> ModelDir = new(() =>
     {
         var dir = Directory.CreateTempSubdirectory("models").FullName;
         TinyModel.Write(Path.Combine(dir, "ggml-tiny.bin"));
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "plugin"))) root = root.Parent!;
+        Directory.CreateSymbolicLink(Path.Combine(dir, "plugin"), Path.Combine(root.FullName, "stubs", "plugin"));
         return dir;
     });
 
     /// <summary>
+    /// A ModelDir whose plugin/{folder}/{file} is the given script.
+    /// </summary>
+    internal static string FakePluginModelDir(string folder, string file, string script)
+    {
+        var dir = Directory.CreateTempSubdirectory("models").FullName;
+        File.CreateSymbolicLink(Path.Combine(dir, "ggml-tiny.bin"), Path.Combine(ModelDir.Value, "ggml-tiny.bin"));
+        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "plugin", folder)).FullName, file);
+        File.WriteAllText(path, script);
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return dir;
+    }
+
+    /// <summary>
     /// A media file of the given length, its TaskModel filled from api/task/media-info, and a Config.
     /// </summary>
-    private async Task<(TaskModel task, ConfigModel config)> PrepareAsync(int seconds = 4, bool gpu = false)
+    internal async Task<(TaskModel task, ConfigModel config)> PrepareAsync(int seconds = 4, bool gpu = false)
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var media = EngineFixture.MakeMedia(dir, "clip.mp4", seconds);
@@ -39,14 +58,14 @@ public class TaskRunTests(EngineFixture engine)
         return (task, config);
     }
 
-    private static async Task CreditAsync(TaskModel task) =>
+    internal static async Task CreditAsync(TaskModel task) =>
         (await new HttpClient().PostAsync(StubServer.Url + "stub/credit?seconds=" + (long)task.Duration.TotalSeconds, null)).EnsureSuccessStatusCode();
 
     private async Task<int> StartAsync(TaskModel task, ConfigModel config) =>
         await (await engine.Client.PostAsJsonAsync("api/task/start", new TaskCoreStartRequest { List = [task], Config = config }))
             .Content.ReadFromJsonAsync<int>();
 
-    private static List<JsonElement> Of(List<JsonElement> notices, string name)
+    internal static List<JsonElement> Of(List<JsonElement> notices, string name)
     {
         lock (notices) return notices.Where(n => n.GetProperty("event").GetString() == name).Select(n => n.GetProperty("data")).ToList();
     }
@@ -60,7 +79,7 @@ public class TaskRunTests(EngineFixture engine)
     private static List<int> States(List<JsonElement> notices) =>
         Of(notices, "TaskInfo").Select(d => d.GetProperty("state").GetInt32()).Distinct().ToList();
 
-    private static string[] Files(TaskModel task) =>
+    internal static string[] Files(TaskModel task) =>
         Directory.GetFiles(Path.GetDirectoryName(task.FilePath)!).Select(Path.GetFileName).Where(f => f != "clip.mp4").Order().ToArray()!;
 
     private async Task AssertCompletedRunAsync(bool gpu)
@@ -96,7 +115,7 @@ public class TaskRunTests(EngineFixture engine)
     [Fact]
     public Task Gpu_run_transcribes_translates_and_writes_the_files() => AssertCompletedRunAsync(gpu: true);
 
-    private async Task<(TaskModel task, List<JsonElement> notices)> RunToEndAsync(TaskModel task, ConfigModel config)
+    internal async Task<(TaskModel task, List<JsonElement> notices)> RunToEndAsync(TaskModel task, ConfigModel config)
     {
         var (hub, notices) = await engine.ConnectAsync();
         await StartAsync(task, config);
