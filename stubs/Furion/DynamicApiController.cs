@@ -118,9 +118,8 @@ namespace Furion.FriendlyException
     /// <summary>
     /// 友好异常
     /// </summary>
-    public class AppFriendlyException(string message, object errorCode, int statusCode) : Exception(message)
+    public class AppFriendlyException(string message, int statusCode) : Exception(message)
     {
-        public object ErrorCode { get; } = errorCode;
         public int StatusCode { get; } = statusCode;
         public object ErrorData { get; private set; }
 
@@ -147,7 +146,7 @@ namespace Furion.FriendlyException
         {
             var metadata = errorCode.GetType().GetField(errorCode.ToString())?.GetCustomAttribute<ErrorCodeItemMetadataAttribute>();
             var key = metadata?.Message ?? errorCode.ToString();
-            return new AppFriendlyException(Localization.L.Text[key, args], errorCode, statusCode);
+            return new AppFriendlyException(Localization.L.Text[key, args], statusCode);
         }
     }
 

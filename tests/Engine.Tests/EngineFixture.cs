@@ -1,9 +1,6 @@
 using System.Diagnostics;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Engine.Tests;
 
@@ -17,9 +14,7 @@ public class EngineFixture : IDisposable
 
     public EngineFixture()
     {
-        _factory.UseKestrel(0);
-        _factory.StartServer();
-        Url = _factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Url = StubServer.StartOnKestrel(_factory);
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
 

@@ -73,8 +73,10 @@ public class TaskRunTests(EngineFixture engine)
     /// <summary>
     /// Waits for the core's last notice (停止中 → 未运行).
     /// </summary>
-    private static Task WaitForCoreStopAsync(List<JsonElement> notices, int seconds = 120) =>
-        EngineHttpTests.WaitFor(() => Of(notices, "TaskCoreState").Any(d => d.GetProperty("newState").GetInt32() == (int)TaskCoreState.未运行), seconds);
+    private static Task WaitForCoreStopAsync(List<JsonElement> notices) => EngineHttpTests.WaitFor(() => CoreStopped(notices), 120);
+
+    private static bool CoreStopped(List<JsonElement> notices) =>
+        Of(notices, "TaskCoreState").Any(d => d.GetProperty("newState").GetInt32() == (int)TaskCoreState.未运行);
 
     private static List<int> States(List<JsonElement> notices) =>
         Of(notices, "TaskInfo").Select(d => d.GetProperty("state").GetInt32()).Distinct().ToList();
@@ -93,7 +95,7 @@ public class TaskRunTests(EngineFixture engine)
         await EngineHttpTests.WaitFor(() =>
         {
             translationInfo.Add(engine.Client.GetStringAsync("api/task/translation-info").Result);
-            return Of(notices, "TaskCoreState").Any(d => d.GetProperty("newState").GetInt32() == (int)TaskCoreState.未运行);
+            return CoreStopped(notices);
         }, 120);
 
         Assert.Equal([(int)TaskState.运行中, (int)TaskState.等待翻译, (int)TaskState.已完成], States(notices));
