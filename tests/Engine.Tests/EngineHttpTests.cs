@@ -53,10 +53,10 @@ public class EngineHttpTests(EngineFixture engine)
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", await response.Content.ReadAsStringAsync());
     }
 
-    private static object SaveRequest(string dir, bool alignment) => new
+    private static object SaveRequest(string dir, bool alignment, string fileName) => new
     {
         SavePath = dir,
-        FileName = "ignored",
+        FileName = fileName,
         Task = new
         {
             FileName = "movie.mp4", SourceLanguage = "en", ToLanguage = "zh", IsSRT = true, IsLRC = true,
@@ -72,18 +72,18 @@ public class EngineHttpTests(EngineFixture engine)
     public async Task SaveSubtitle_writes_every_chosen_file_under_SavePath()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        Assert.True(await (await _client.PostAsJsonAsync("api/system/save-subtitle", SaveRequest(dir, false))).Content.ReadFromJsonAsync<bool>());
-        Assert.Equal(["movie.all.lrc", "movie.all.srt", "movie.en.lrc", "movie.en.srt", "movie.zh.lrc", "movie.zh.srt"],
+        Assert.True(await (await _client.PostAsJsonAsync("api/system/save-subtitle", SaveRequest(dir, false, "clip"))).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(["clip.all.lrc", "clip.all.srt", "clip.en.lrc", "clip.en.srt", "clip.zh.lrc", "clip.zh.srt"],
             Directory.GetFiles(dir).Select(Path.GetFileName).Order());
-        Assert.Equal("1\n00:00:01,000 --> 00:00:02,500\nHello\n你好\n\n", File.ReadAllText(Path.Combine(dir, "movie.all.srt")).Replace("\r\n", "\n"));
-        Assert.Equal("[00:01.00] 你好\n", File.ReadAllText(Path.Combine(dir, "movie.zh.lrc")).Replace("\r\n", "\n"));
+        Assert.Equal("1\n00:00:01,000 --> 00:00:02,500\nHello\n你好\n\n", File.ReadAllText(Path.Combine(dir, "clip.all.srt")).Replace("\r\n", "\n"));
+        Assert.Equal("[00:01.00] 你好\n", File.ReadAllText(Path.Combine(dir, "clip.zh.lrc")).Replace("\r\n", "\n"));
     }
 
     [Fact]
     public async Task SaveSubtitle_with_alignment_writes_the_alignment_files_too()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        (await _client.PostAsJsonAsync("api/system/save-subtitle", SaveRequest(dir, true))).EnsureSuccessStatusCode();
+        (await _client.PostAsJsonAsync("api/system/save-subtitle", SaveRequest(dir, true, null))).EnsureSuccessStatusCode();
         Assert.Equal(12, Directory.GetFiles(dir).Length);
         Assert.Contains("00:00:01,200 --> 00:00:02,300\n你好", File.ReadAllText(Path.Combine(dir, "movie.zh.alignment.srt")).Replace("\r\n", "\n"));
     }

@@ -27,7 +27,7 @@ namespace Engine.Application.Taskmgr
             if (string.IsNullOrWhiteSpace(path))
                 _savePath = _task.FilePath;
             else
-                _savePath = Path.Combine(path, _task.FileName);
+                _savePath = Path.Combine(path, string.IsNullOrWhiteSpace(fileName) ? _task.FileName : fileName);
             var types = 0;
             if(_task.IsOutputLanguage) types++;
             if (_task.IsOriginalLanguage) types++;
