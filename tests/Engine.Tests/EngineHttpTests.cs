@@ -115,7 +115,7 @@ public class EngineHttpTests(EngineFixture engine)
     {
         var srt = "1\n00:00:01,000 --> 00:00:02,000\nHello world\n";
         var response = await _client.PostAsJsonAsync("api/system/calc-subtitle-words", srt);
-        var expected = string.Join(Environment.NewLine, "[00:00:01]", "Hello world", "", "").Length;
+        var expected = ("[00:00:01]\tHello world" + Environment.NewLine).Length;
         Assert.Equal(expected, await response.Content.ReadFromJsonAsync<int>());
     }
 

@@ -44,7 +44,7 @@ public class SubtitleConverterTests
             Converter.Converter<SrtSubttile>(Items()));
         Assert.Equal($"[00:00.24] What is your name?\\nSecond line{Environment.NewLine}[01:05.45] Bob{Environment.NewLine}",
             Converter.Converter<LrcSubttile>(Items()));
-        Assert.Equal(string.Join(Environment.NewLine, "[00:00:00]", "What is your name?", "Second line", "", "[00:01:05]", "Bob", "", ""),
+        Assert.Equal($"[00:00:00]\tWhat is your name? Second line{Environment.NewLine}[00:01:05]\tBob{Environment.NewLine}",
             Converter.Converter<VasSrtSubttile>(Items()));
     }
 

@@ -25,14 +25,8 @@ namespace SubtitleConverter.Converter
                 // printed.
                 if (!item.End.HasValue) throw new Exception("The Str file End argument cannot be Null");
                 //  [00:30:08] 你好
-                builder.AppendLine($"[{item.Start.ToString(@"hh\:mm\:ss")}]");
-                foreach (var text in item.Text)
-                {
-                    // Each text line goes on its own line below the timestamp, and a blank line
-                    // separates blocks.
-                    builder.AppendLine(text);
-                }
-                builder.AppendLine("");
+                // The timestamp, a tab and the text lines, joined by a space, make one line.
+                builder.AppendLine($"[{item.Start.ToString(@"hh\:mm\:ss")}]\t{string.Join(" ", item.Text)}");
             }
             return builder.ToString();
         }
