@@ -240,9 +240,10 @@ public class PromptManage
         }
 
         // 使用正则表达式匹配并提取中括号内的JSON数组部分
-        string pattern = @"\[[\s\S]*?\]";
-        // The lazy match runs from the first '[' to the first ']' after it. If nothing matches,
-        // the text is returned as is and the deserializer reports the error.
+        string pattern = @"\[[\s\S]*\]";
+        // The match runs from the first '[' to the last ']', so a bracket inside a value stays in
+        // the array. If nothing matches, the text is returned as is and the deserializer reports
+        // the error.
         var match = Regex.Match(text, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
         if (match.Success)
         {

@@ -79,7 +79,7 @@ public class QuickFileMd5 : IDisposable
             byte[] barr = new byte[m_Stream.Length];
             m_Stream.Seek(0, SeekOrigin.Begin);
             m_Stream.Read(barr);
-            // Sampled hashes come out as uppercase hex, while FullMD5 returns lowercase.
+            // Sampled hashes come out as lowercase hex, like FullMD5.
             return GetMd5(barr);
         }
     }
@@ -145,7 +145,7 @@ public class QuickFileMd5 : IDisposable
     {
         using (MD5 _md5 = MD5.Create())
         {
-            return BitConverter.ToString(_md5.ComputeHash(bytes)).Replace("-", "");
+            return BitConverter.ToString(_md5.ComputeHash(bytes)).Replace("-", "").ToLower();
         }
     }
 

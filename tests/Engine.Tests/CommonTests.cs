@@ -32,8 +32,8 @@ public class CommonTests
         var path = TempFile(data);
         string quick, full;
         using (var md5 = new QuickFileMd5(path)) { quick = md5.QuickMd5(); full = md5.FullMD5(); }
-        Assert.Matches("^[0-9A-F]{32}$", quick);
-        Assert.NotEqual(full, quick.ToLower());
+        Assert.Matches("^[0-9a-f]{32}$", quick);
+        Assert.NotEqual(full, quick);
         // Byte 700 lies between the first two sampled blocks (0-511 and 1000-1511).
         data[700] ^= 0xFF;
         File.WriteAllBytes(path, data);
@@ -110,7 +110,7 @@ public class CommonTests
         Assert.EndsWith("[{'Index':0,'Val':'It's'},{'Index':1,'Val':'World'}]", prompt.User);
 
         Assert.Equal(["你好", "世界"], PromptManage.PromptParse("译文如下：\n```json\n[{\"Index\":0,\"Val\":\" 你好 \"},{\"Index\":1,\"Val\":\"世界\"}]\n```\n请注意。", 5));
-        Assert.Equal(["你好"], PromptManage.PromptParse("结果 [{\"Index\":0,\"Val\":\"你好\"}] 完", 5));
+        Assert.Equal(["[笑] 你好"], PromptManage.PromptParse("结果 [{\"Index\":0,\"Val\":\"[笑] 你好\"}] 完", 5));
     }
 
     [Fact]
