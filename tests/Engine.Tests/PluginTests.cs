@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Engine.Application.Model;
+using Engine.Application.Taskmgr;
 using static Engine.Tests.TaskRunTests;
 
 namespace Engine.Tests;
@@ -82,16 +83,41 @@ public class PluginTests(EngineFixture engine)
             "clip.zh.alignment.lrc", "clip.zh.alignment.srt", "clip.zh.lrc", "clip.zh.srt"], Files(task));
     }
 
-    [Fact]
-    public async Task An_alignment_that_does_not_match_the_subtitles_fails_the_task()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task An_alignment_that_does_not_match_the_subtitles_fails_the_task(bool fewerSegments)
     {
-        var (task, config) = await _runs.PrepareAsync();
+        var (task, config) = await _runs.PrepareAsync(seconds: 30);
         task.IsSubtitleAlignment = true;
-        config.ModelDir = FakePluginModelDir("alignment", "main.exe",
-            "#!/bin/sh\necho 'Progress:50%...'\necho \"[{'start': 0.0, 'end': 1.0, 'text': '" + new string('x', 5000) + "'}]\"\n");
+        config.ModelDir = FakePluginModelDir("alignment", "main.exe", fewerSegments
+            // The tool's list cut to its first segment, which the first subtitle uses up.
+            ? $"#!/bin/sh\n\"{ModelDir.Value}/plugin/alignment/main.exe\" \"$@\" | sed 's/}}, {{.*/}}]/'\n"
+            : "#!/bin/sh\necho 'Progress:50%...'\necho \"[{'start': 0.0, 'end': 1.0, 'text': '" + new string('x', 5000) + "'}]\"\n");
         await CreditAsync(task);
-        var (result, _) = await _runs.RunToEndAsync(task, config);
+        var (result, notices) = await _runs.RunToEndAsync(task, config);
         Assert.Equal(TaskState.失败, result.State);
         Assert.StartsWith("Aligning the timeline failed. Error Id:", result.Info);
+        Assert.Contains(Of(notices, "Log"), d => d.ToString().Contains("The alignment result does not match the subtitles"));
+    }
+
+    [Theory]
+    [InlineData("voice", "voice.exe", "echo '10%|x| 1/10 [00:01<00:09, 1.00it/s]' >&2", "Separating")]
+    [InlineData("alignment", "main.exe", "echo 'Progress:10%...'", "Aligning the timeline:")]
+    public async Task Stop_while_a_plugin_runs_kills_it_and_puts_the_task_back(string folder, string file, string print, string info)
+    {
+        var (task, config) = await _runs.PrepareAsync();
+        task.VoiceExtractType = folder == "voice" ? VoiceExtractType.小模型 : VoiceExtractType.不使用;
+        task.IsSubtitleAlignment = folder == "alignment";
+        config.ModelDir = FakePluginModelDir(folder, file, $"#!/bin/sh\nfor i in $(seq 100); do {print}; sleep 0.2; done\ntouch \"$0.done\"\n");
+        await CreditAsync(task);
+        var (hub, notices) = await engine.ConnectAsync();
+        await engine.Client.PostAsJsonAsync("api/task/start", new TaskCoreStartRequest { List = [task], Config = config });
+        await EngineHttpTests.WaitFor(() => Infos(notices, info).Count > 0, 60);
+        (await engine.Client.PostAsync("api/task/stop", null)).EnsureSuccessStatusCode();
+
+        Assert.Equal(TaskState.未运行, TaskCore.GetTasks()[0].State);
+        Assert.False(File.Exists(Path.Combine(config.ModelDir, "plugin", folder, file + ".done")));
+        await hub.DisposeAsync();
     }
 }

@@ -11,7 +11,7 @@ public class TaskRunTests(EngineFixture engine)
     /// <summary>
     /// The tiny model and a link to stubs/plugin.
     /// </summary>
-    private static readonly Lazy<string> ModelDir = new(() =>
+    internal static readonly Lazy<string> ModelDir = new(() =>
     {
         var dir = Directory.CreateTempSubdirectory("models").FullName;
         TinyModel.Write(Path.Combine(dir, "ggml-tiny.bin"));
@@ -116,6 +116,22 @@ public class TaskRunTests(EngineFixture engine)
 
     [Fact]
     public Task Gpu_run_transcribes_translates_and_writes_the_files() => AssertCompletedRunAsync(gpu: true);
+
+    [Fact]
+    public async Task Gpu_run_transcribes_a_non_english_source_as_the_cpu_run_does()
+    {
+        var texts = new List<string[]>();
+        foreach (var gpu in new[] { false, true })
+        {
+            var (task, config) = await PrepareAsync(seconds: 30, gpu: gpu);
+            task.SourceLanguage = task.ToLanguage = "de";
+            await CreditAsync(task);
+            var (result, _) = await RunToEndAsync(task, config);
+            texts.Add(result.Subtitles.Select(s => s.OriginalText).ToArray());
+        }
+        Assert.NotEmpty(texts[0]);
+        Assert.Equal(texts[0], texts[1]);
+    }
 
     internal async Task<(TaskModel task, List<JsonElement> notices)> RunToEndAsync(TaskModel task, ConfigModel config)
     {

@@ -76,7 +76,7 @@ namespace Engine.Application.Plugin
                     // blocked even after cancellation.
                     if (_CancellationToken.IsCancellationRequested)
                     {
-                        pro.Close();
+                        pro.Kill(true);
                         return;
                     }
 
@@ -107,7 +107,7 @@ namespace Engine.Application.Plugin
 
                     if (_CancellationToken.IsCancellationRequested)
                     {
-                        pro.Close();
+                        pro.Kill(true);
                         return;
                     }
 
@@ -180,6 +180,11 @@ namespace Engine.Application.Plugin
             int index = 0;
             for (int i = 0; i < _task.ShowSubtitles.Count; i++)
             {
+                // Earlier subtitles may have used up every segment, which fails the alignment too.
+                if (index >= list.Count)
+                {
+                    throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true, null, $"{_task.ShowSubtitles[i].Result}|");
+                }
                 _task.ShowSubtitles[i].AlignmentStartTime = TimeSpan.FromSeconds(list[index].Start);
 
                 // Drops the space after ?, !, . and , so spacing differences between the two texts
@@ -193,7 +198,7 @@ namespace Engine.Application.Plugin
                     // cannot line up, and the whole alignment fails.
                     if (index >= list.Count || b.Length > a.Length )
                     {
-                        throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{list[i].Text}");
+                        throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{b}");
                     }
 
                     b += list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();

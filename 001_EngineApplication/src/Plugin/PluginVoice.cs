@@ -81,7 +81,7 @@ namespace Engine.Application.Plugin
                 {
                     if (_CancellationToken.IsCancellationRequested)
                     {
-                        pro.Close();
+                        pro.Kill(true);
                         return;
                     }
 
@@ -93,7 +93,7 @@ namespace Engine.Application.Plugin
 
                     if (_CancellationToken.IsCancellationRequested)
                     {
-                        pro.Close();
+                        pro.Kill(true);
                         return;
                     }
 

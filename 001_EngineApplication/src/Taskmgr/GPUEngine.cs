@@ -38,7 +38,7 @@ Action<Whisper.sSegment> onSegment, CancellationToken cancelToken, string gpuNam
 
     public void ChangFile(string language, string file, Action<Whisper.sSegment> onSegment, CancellationToken cancelToken)
     {
-
+        _audioBuffer?.Dispose();
         _audioBuffer = _imf.loadAudioFile(file);
         _context.parameters.language = Whisper.Library.languageFromCode(language).Value;
         _transcribeCallback = new Transcribe(onSegment, cancelToken);
@@ -59,7 +59,7 @@ Action<Whisper.sSegment> onSegment, CancellationToken cancelToken, string gpuNam
         p.setFlag(Whisper.eFullParamsFlags.printProgress, false);
         p.setFlag(Whisper.eFullParamsFlags.noTimestamps, false);
         p.setFlag(Whisper.eFullParamsFlags.printResultsJSON, false);
-        p.setFlag(Whisper.eFullParamsFlags.translate, true);
+        p.setFlag(Whisper.eFullParamsFlags.translate, false);
         p.cpuThreads = 4;
         p.setFlag(Whisper.eFullParamsFlags.speedup, false);//for short files speed up is not used
         p.thold_pt = 0.01f;

@@ -239,7 +239,7 @@ namespace Engine.Application.Taskmgr
                 if (task.SourceLanguage == task.ToLanguage)//原语言和翻译语言一样时设置翻译结果和原始结果一致
                 {
                     model.State = Model.SubtitleState.已翻译;
-                    model.Result = data.Text;
+                    model.Result = text;
                 }
                 task.Subtitles.Add(model);
             }

@@ -122,7 +122,7 @@ namespace Engine.Application.Taskmgr
             }
             #region 提取声音
             // 不使用 takes plain FFmpeg extraction. Any other type goes through the voice separation
-            // plugin, and its failures are all reported as a merge error.
+            // plugin, and its failures, other than a cancellation, are reported as a merge error.
             if (_task.VoiceExtractType == VoiceExtractType.不使用)
             {
                 await StartExtractVoice();
@@ -132,6 +132,10 @@ namespace Engine.Application.Taskmgr
                 try
                 {
                     await StartExtractVoiceByPlugIn();
+                }
+                catch (TaskCanceledException)
+                {
+                    throw;
                 }
                 catch (Exception ex)
                 {

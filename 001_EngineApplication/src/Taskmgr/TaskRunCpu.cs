@@ -49,7 +49,7 @@ namespace Engine.Application.Taskmgr
                         {
                             if (TaskCore.CancelToken.IsCancellationRequested)
                             {
-                                break;
+                                throw new TaskCanceledException();
                             }
                             else if (!string.IsNullOrWhiteSpace(segment.Text.Trim().Trim('-')))
                             {

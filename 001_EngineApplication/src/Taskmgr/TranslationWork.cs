@@ -250,6 +250,7 @@ namespace Engine.Application.Taskmgr
                 {
                     translationList.Add(item);
                     translationTextCount = item.OriginalText.Trim().Length;
+                    untranslatedCount--;
                 }
                 else
                 {
