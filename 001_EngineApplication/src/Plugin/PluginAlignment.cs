@@ -163,7 +163,7 @@ namespace Engine.Application.Plugin
 
             if (list == null)
             {
-                throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"],true, null, "list == null");
+                throw new TaskException(Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"],true, null, "list == null");
             }
 
             HandleResults(list);
@@ -183,7 +183,7 @@ namespace Engine.Application.Plugin
                 // Earlier subtitles may have used up every segment, which fails the alignment too.
                 if (index >= list.Count)
                 {
-                    throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true, null, $"{_task.ShowSubtitles[i].Result}|");
+                    throw new TaskException(Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true, null, $"{_task.ShowSubtitles[i].Result}|");
                 }
                 _task.ShowSubtitles[i].AlignmentStartTime = TimeSpan.FromSeconds(list[index].Start);
 
@@ -198,7 +198,7 @@ namespace Engine.Application.Plugin
                     // cannot line up, and the whole alignment fails.
                     if (index >= list.Count || b.Length > a.Length )
                     {
-                        throw new TaskException((string)Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{b}");
+                        throw new TaskException(Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{b}");
                     }
 
                     b += list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();

@@ -279,7 +279,7 @@ namespace Engine.Application.Taskmgr
                 {
                     if (taskFile.State != TaskState.等待翻译)
                     {        
-                        TaskCore.TranslationInfo = (string)Furion.Localization.L.Text["TaskInfo_Translation_ExtractMore"];
+                        TaskCore.TranslationInfo = Furion.Localization.L.Text["TaskInfo_Translation_ExtractMore"];
                         _nextRunTime = DateTime.Now.AddSeconds(10);
                         return;
                     }
@@ -292,7 +292,7 @@ namespace Engine.Application.Taskmgr
                 return;
             }
 
-            TaskCore.TranslationInfo =  (string)Furion.Localization.L.Text["TaskInfo_Translation_Ing"];
+            TaskCore.TranslationInfo =  Furion.Localization.L.Text["TaskInfo_Translation_Ing"];
 
             //调用API
             try
