@@ -51,8 +51,7 @@ namespace Engine.Application
 
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                var result = await response.Content.ReadFromJsonAsync<RESTfulResult<TranslationListResult>>();
-                return result;
+                return await response.Content.ReadFromJsonAsync<RESTfulResult<TranslationListResult>>();
             }
 
             throw Oops.Oh(ErrorCodes.Network_RequestFail);

@@ -60,8 +60,7 @@ namespace Q.Subtitle.Common
             FormUploader fu = new FormUploader(false);
             // The result is returned unchecked; callers read its Code to learn whether the upload
             // worked.
-            HttpResult result = fu.UploadData(data, key, token);
-            return result;
+            return fu.UploadData(data, key, token);
         }
 
         #endregion
@@ -110,8 +109,7 @@ namespace Q.Subtitle.Common
             {
                 urls="https://files-intl.example/" + key;
             }
-            string privateUrl=urls; 
-            string durl = DownloadManager.CreateSignedUrl(mac, privateUrl, 3600);
+            string durl = DownloadManager.CreateSignedUrl(mac, urls, 3600);
             // An earlier copy is removed first so it cannot be hashed in place of this download.
             if (File.Exists(savePath))
             {

@@ -335,14 +335,10 @@ namespace Engine.Application.Taskmgr
             TranslationListResult? res = null;
             try
             {
-                var sourceLang = file.SourceLanguage;
-                var toLang = file.ToLanguage;
-
-
                 var res2 = await ServerHttp.TranslationList(new TranslationListRequest()
                 {
-                    Form = sourceLang,
-                    To = toLang,
+                    Form = file.SourceLanguage,
+                    To = file.ToLanguage,
                     TextList = list.Select(i=>i.OriginalText).ToList(),
                     FileMd5 = file.TaskGuid,
                     IsGpt = file.TranslateType == TranslateType.ChatGPT,
