@@ -145,7 +145,7 @@ namespace Engine.Application.Plugin
 
             // The tool reads this SRT file. Deleting it first stops a stale file from a previous
             // run being aligned.
-            string tmpPath = Path.Combine(workPath, "temp.str");
+            string tmpPath = Path.Combine(workPath, "temp.srt");
             if (File.Exists(tmpPath))
             {
                 File.Delete(tmpPath);
