@@ -4,7 +4,7 @@ public class CommonTools
 {
     #region 删除指定时间之前的文件
 
-    private static int delFile;//已删除的文件数；
+    private static int delFileCount;//已删除的文件数；
 
     /// <summary>
     /// Returns how many files were deleted under path. The starting folder itself is also removed
@@ -12,12 +12,12 @@ public class CommonTools
     /// </summary>
     public static int DelFile(string path, DateTime dateTime)
     {
-        delFile = 0;
+        delFileCount = 0;
         try
         {
             DeleteFolder(path, dateTime);
 
-            return delFile;
+            return delFileCount;
         }
         catch (Exception ex)
         {
@@ -33,22 +33,22 @@ public class CommonTools
     private static void DeleteFolder(string folderPath, DateTime deleteTime)
     {
         //删除文件
-        foreach (string files in Directory.GetFiles(folderPath))
+        foreach (string file in Directory.GetFiles(folderPath))
         {
             // Compares creation time, not last-write time; files created exactly at dateTime are
             // kept.
-            if (File.GetCreationTime(files) < deleteTime)
+            if (File.GetCreationTime(file) < deleteTime)
             {
                 
-                File.Delete(files);
-                delFile++;
+                File.Delete(file);
+                delFileCount++;
             }
         }
         //继续删除
-        foreach (string floder in Directory.GetDirectories(folderPath))
+        foreach (string folder in Directory.GetDirectories(folderPath))
         {
             // Subfolders are handled first so that the emptiness check below sees their removal.
-            DeleteFolder(floder, deleteTime);
+            DeleteFolder(folder, deleteTime);
         }
 
         //删除文件夹

@@ -8,17 +8,17 @@ namespace Q.Subtitle.Common;
 public class PromptManage
 {
     private readonly List<string> _items;
-    private readonly string _form;
+    private readonly string _from;
     private readonly string _to;
 
     /// <summary>
     /// Keeps the caller's list itself, not a copy, so later changes to it show up in the prompts.
-    /// form is the source language and to is the target.
+    /// from is the source language and to is the target.
     /// </summary>
-    public PromptManage(List<string> items, string form, string to)
+    public PromptManage(List<string> items, string from, string to)
     {
         this._items = items;
-        this._form = form;
+        this._from = from;
         this._to = to;
     }
 
@@ -183,7 +183,7 @@ public class PromptManage
         // double quote, including those inside subtitle text, becomes a single quote:
         // [{'Index':0,'Val':'Hi'}].
         string prompt = $@"#需求:
-这是一个电影的字幕json,把Val内容从{_form}翻译成{_to}。你可以合并翻译，但是请保留第一句话的序号.
+这是一个电影的字幕json,把Val内容从{_from}翻译成{_to}。你可以合并翻译，但是请保留第一句话的序号.
 翻译完成后，按原格式输出包含{_items.Count()}项内容的JSON字符串。
 
 #JSON

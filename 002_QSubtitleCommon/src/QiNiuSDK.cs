@@ -128,11 +128,11 @@ namespace Q.Subtitle.Common
             else
             {
                 //通过md5校验文件
-                using (QuickFileMd5 md55 = new QuickFileMd5(savePath))
+                using (QuickFileMd5 fileMd5 = new QuickFileMd5(savePath))
                 {
                     //计算文件全部MD5
                     
-                    if (md55.FullMD5() != md5)
+                    if (fileMd5.FullMD5() != md5)
                     {
                         throw new Exception("下载文件失败:md5");
                     }

@@ -189,19 +189,19 @@ namespace Engine.Application.Plugin
 
                 // Drops the space after ?, !, . and , so spacing differences between the two texts
                 // do not block a match.
-                var a = _task.ShowSubtitles[i].OriginalText.Replace("? ","?").Replace("! ","!").Replace(". ",".").Replace(", ",",").Trim();
-                var b = list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();
-                while (a != b)
+                var subtitleText = _task.ShowSubtitles[i].OriginalText.Replace("? ","?").Replace("! ","!").Replace(". ",".").Replace(", ",",").Trim();
+                var segmentText = list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();
+                while (subtitleText != segmentText)
                 {
                     index++;
                     // Overshooting the subtitle length or running out of segments means the texts
                     // cannot line up, and the whole alignment fails.
-                    if (index >= list.Count || b.Length > a.Length )
+                    if (index >= list.Count || segmentText.Length > subtitleText.Length )
                     {
-                        throw new TaskException(Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{b}");
+                        throw new TaskException(Furion.Localization.L.Text["TaskInfo_Alignment_Error_Result"], true,null,$"{_task.ShowSubtitles[i].Result}|{segmentText}");
                     }
 
-                    b += list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();
+                    segmentText += list[index].Text.Replace("? ", "?").Replace("! ", "!").Replace(". ", ".").Replace(", ", ",").Trim();
                 }
 
                 _task.ShowSubtitles[i].AlignmentEndTime = TimeSpan.FromSeconds(list[index].End);

@@ -105,8 +105,8 @@ namespace Engine.Application.Plugin
                     // Progress bars arrive on stderr as "NN%|...| speed]".
                     if (str.Contains("|") && str.EndsWith(']'))
                     {
-                        var d1 = str.Split('|', StringSplitOptions.None);
-                        int.TryParse(d1[0].Trim().Replace("%", ""), out var pr);
+                        var parts = str.Split('|', StringSplitOptions.None);
+                        int.TryParse(parts[0].Trim().Replace("%", ""), out var pr);
 
                         model.Progress = pr;
                         // _currentIndex is 1-based. For example, file 2 of 4 at 50% gives
@@ -121,7 +121,7 @@ namespace Engine.Application.Plugin
                             model.IsSuccess = true;
                         }
 
-                        model.Speed = d1.LastOrDefault()?.Replace("]", "").Split(" ", StringSplitOptions.None).LastOrDefault();
+                        model.Speed = parts.LastOrDefault()?.Replace("]", "").Split(" ", StringSplitOptions.None).LastOrDefault();
 
                         _onProgress?.Invoke(model);
                     }
@@ -187,10 +187,10 @@ namespace Engine.Application.Plugin
                 _currentIndex++;
                 _fileCount = filePath.Count;
 
-                var path2 = Run(path);
-                if(path2 != null)
+                var voicePath = Run(path);
+                if(voicePath != null)
                 {
-                    list.Add(path2);
+                    list.Add(voicePath);
                 }
 
             }

@@ -36,7 +36,7 @@ Action<Whisper.sSegment> onSegment, CancellationToken cancelToken, string gpuNam
 
     }
 
-    public void ChangFile(string language, string file, Action<Whisper.sSegment> onSegment, CancellationToken cancelToken)
+    public void ChangeFile(string language, string file, Action<Whisper.sSegment> onSegment, CancellationToken cancelToken)
     {
         _audioBuffer?.Dispose();
         _audioBuffer = _imf.loadAudioFile(file);

@@ -361,12 +361,12 @@ namespace Engine.Application.Taskmgr
             #endregion
             #region 提取声音转文件
             // The small-model option chooses hdemucs_mmi; any other type (大模型) chooses htdemucs.
-            var oObj = new Plugin.PluginVoice(_task.VoiceExtractType == VoiceExtractType.小模型 ? "hdemucs_mmi" : "htdemucs",  async p =>
+            var pluginVoice = new Plugin.PluginVoice(_task.VoiceExtractType == VoiceExtractType.小模型 ? "hdemucs_mmi" : "htdemucs",  async p =>
             {
 
                 await EngineMessageHub.MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task, "TaskInfo_Voice_Ing", p.TotalProgress, p.Speed);
             });
-            var outFiles = await oObj.StartAsync(filePath, TaskCore.CancelToken);
+            var outFiles = await pluginVoice.StartAsync(filePath, TaskCore.CancelToken);
             if (TaskCore.CancelToken.IsCancellationRequested)
             {
                 throw new TaskCanceledException();
@@ -438,13 +438,13 @@ namespace Engine.Application.Taskmgr
                 throw new TaskCanceledException();
             }
             await EngineMessageHub.MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task, "TaskInfo_Alignment_Start");
-            var obj = new Plugin.PluginAlignment(_task, async (p) =>
+            var pluginAlignment = new Plugin.PluginAlignment(_task, async (p) =>
             {
                 await EngineMessageHub.MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task, "TaskInfo_Alignment_Ing", p);
             });
             try
             {
-                await obj.StartAsync(outPath, TaskCore.CancelToken);
+                await pluginAlignment.StartAsync(outPath, TaskCore.CancelToken);
             }
             catch (Exception ex)
             {

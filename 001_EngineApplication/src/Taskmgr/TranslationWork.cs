@@ -194,12 +194,12 @@ namespace Engine.Application.Taskmgr
                 var item = list[i];
                 // Result i is matched to list item i by position, so the server must return the
                 // list in request order.
-                var res2 = res.IsSuccess ? res.ResultList?[i] : null;
+                var translated = res.IsSuccess ? res.ResultList?[i] : null;
 
-                if (res2 != null)
+                if (translated != null)
                 {
                     item.State = SubtitleState.已翻译;
-                    item.Result = res2;
+                    item.Result = translated;
                     item.IsGpt = res.IsGpt;
                     //任务页面显示
                     await MessageHubHelper.SendSubtitleUpdateAsync(TaskCore.Hub, taskFile, item);
@@ -335,7 +335,7 @@ namespace Engine.Application.Taskmgr
             TranslationListResult? res = null;
             try
             {
-                var res2 = await ServerHttp.TranslationList(new TranslationListRequest()
+                var response = await ServerHttp.TranslationList(new TranslationListRequest()
                 {
                     Form = file.SourceLanguage,
                     To = file.ToLanguage,
@@ -347,9 +347,9 @@ namespace Engine.Application.Taskmgr
                     TranslatePrompt = file.TranslatePrompt
                 });
 
-                if (res2 != null && res2.Succeeded)
+                if (response != null && response.Succeeded)
                 {
-                    res = res2.Data;
+                    res = response.Data;
                 }
                 else
                 {
@@ -357,7 +357,7 @@ namespace Engine.Application.Taskmgr
                     {
                         IsSuccess = false,
                         IsCanRetry = true,
-                        Result = res2?.Errors?.ToString() ?? "Error"
+                        Result = response?.Errors?.ToString() ?? "Error"
                     };
                 }
             }
