@@ -74,7 +74,7 @@ public class QuickFileMd5 : IDisposable
             byte[] bLen = BitConverter.GetBytes(FileSize);
             // Adding the 8-byte length, in machine byte order, makes files with equal samples but
             // different sizes hash differently.
-            m_Stream.Write(bLen, 0, 8);
+            m_Stream.Write(bLen, 0, bLen.Length);
 
             byte[] barr = new byte[m_Stream.Length];
             m_Stream.Seek(0, SeekOrigin.Begin);
